@@ -84,9 +84,8 @@ internal sealed partial class Peripheral
             // snapshot stays consistent for the whole response.
             lock (gate) value = next;
             // Offset equal to the length is allowed and returns an empty value, so a long read can
-            // finish cleanly; only an offset past the end is rejected. Both sides are widened to
-            // ulong so the unsigned offset compares without overflow.
-            if ((ulong)request.Offset > (ulong)value.Length)
+            // finish cleanly; only an offset past the end is rejected.
+            if (request.Offset > value.Length)
             {
                 request.RespondWithProtocolError(
                     GattProtocolError.InvalidOffset);
@@ -216,28 +215,26 @@ internal sealed partial class Peripheral
         }
 
         provider = created.ServiceProvider;
-        var access = provider.Service.CreateCharacteristicAsync(
+        var accessResult = await provider.Service.CreateCharacteristicAsync(
             System.Guid.Parse("7349ba70-4c84-47dd-9a03-37ae77605002"),
             new GattLocalCharacteristicParameters
             {
                 CharacteristicProperties = GattCharacteristicProperties.Write,
                 WriteProtectionLevel = GattProtectionLevel.Plain
             });
-        var accessResult = await access;
         if (accessResult.Error != BluetoothError.Success)
         {
             End(Reason(accessResult.Error));
             return;
         }
 
-        var data = provider.Service.CreateCharacteristicAsync(
+        var dataResult = await provider.Service.CreateCharacteristicAsync(
             System.Guid.Parse("7349ba70-4c84-47dd-9a03-37ae77605003"),
             new GattLocalCharacteristicParameters
             {
                 CharacteristicProperties = GattCharacteristicProperties.Read,
                 ReadProtectionLevel = GattProtectionLevel.Plain
             });
-        var dataResult = await data;
         if (dataResult.Error != BluetoothError.Success)
         {
             End(Reason(dataResult.Error));
