@@ -301,13 +301,13 @@ internal sealed partial class Peripheral
                     return;
                 }
 
-                var value2 = new byte[(command.Length - 4) / 2];
-                for (int i = 0; i < value2.Length; i ++)
+                var bytes = new byte[(command.Length - 4) / 2];
+                for (int i = 0; i < bytes.Length; i++)
                 {
                     if (!byte.TryParse(command.Substring(4 + 2 * i, 2),
                         System.Globalization.NumberStyles.AllowHexSpecifier,
                         System.Globalization.CultureInfo.InvariantCulture,
-                        out value2[i]))
+                        out bytes[i]))
                     {
                         End("invalid");
                         return;
@@ -315,7 +315,7 @@ internal sealed partial class Peripheral
                 }
 
                 // Each SET replaces the whole read value, which any later read sees.
-                lock (gate) next = value2;
+                lock (gate) next = bytes;
             }
         }
         catch (System.IO.IOException) { End(null); }
